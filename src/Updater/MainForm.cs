@@ -68,8 +68,9 @@ namespace Updater
 
                 if (JustInstall)
                 {     
-                    InstallComponents2();
+                    GlobalManifests = exodusUpdater.GetGlobalManifests(UpdateConsts.PathToDownloadingDirectory);
                     Show();
+                    InstallComponents2();
                     return;
                 }
 

@@ -162,7 +162,7 @@ namespace Updater.Tests
 
         public ChildUpdater(string processName)
         {
-            Components = Folder + "//Components";
+            Components = Directory.CreateDirectory(Folder + "//Components").FullName;
             TempFolder = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
             foreach (string file in new[] { "Updater.exe", "Updater.exe.config", "DotNetZip.dll" })
             {
