@@ -872,6 +872,7 @@ namespace Updater
             }
             else
             {
+                ReallyClose = true;
                 Application.Exit();
             }
         }
