@@ -827,6 +827,28 @@ namespace Updater
 
         private void FillGrid(List<GlobalManifest> globalManifests)
         {
+            dgvComponents.Rows.Clear();
+            if (globalManifests == null)
+            {
+                return;
+            }
+            foreach (GlobalManifest globalManifest in globalManifests)
+            {
+                object fileSize = "";
+                foreach (ConnectionInfo connectionInfo in globalManifest.ConnectionInfosToFile)
+                {
+                    try
+                    {
+                        fileSize = Math.Round((exodusUpdater.GetFileSize(connectionInfo.URL, 0, UpdateConsts.CheckingRequestTimeout) / (double)(1024 * 1024)), 2);
+                        break;
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                int rowIndex = dgvComponents.Rows.Add(globalManifest.DescName, globalManifest.Description, globalManifest.Version.ToString(), fileSize);
+                dgvComponents.Rows[rowIndex].Tag = globalManifest;
+            }
         }
 
         #region ButtonsEvents

@@ -1,6 +1,8 @@
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using SyteVan.ExodusControls;
+using Update.Classes;
 using Xunit;
 
 namespace Updater.Tests
@@ -11,11 +13,19 @@ namespace Updater.Tests
         [Fact]
         public void NewerVersionOnTheServerIsOffered()
         {
-            TestEnvironment.Publish(TestEnvironment.ComponentsDirectory, "Newer", "1.0.0.0", "1.2.0.0", TestEnvironment.RandomBytes(3 * 1024 * 1024 + 5000));
+            GlobalManifest served = TestEnvironment.Publish(TestEnvironment.ComponentsDirectory, "Newer", "1.0.0.0", "1.2.0.0", TestEnvironment.RandomBytes(3 * 1024 * 1024 + 300000));
             using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("NoSuchApp", "")))
             {
                 Assert.Equal("Обновление найдено.", window.WaitForCheck());
                 Assert.True(window.Read(() => window.Control("btUpdate").Enabled));
+
+                DataGridView grid = (DataGridView)window.Control("dgvComponents");
+                DataGridViewRow row = window.Read(() => Assert.Single(grid.Rows.Cast<DataGridViewRow>()));
+                Assert.Equal(served.DescName, row.Cells["DName"].Value);
+                Assert.Equal(served.Description, row.Cells["Description"].Value);
+                Assert.Equal("1.2.0.0", row.Cells["Version"].Value);
+                Assert.Equal(3.29, row.Cells["FileSize"].Value);
+                Assert.Equal("Newer", ((GlobalManifest)row.Tag).Name);
             }
         }
 
