@@ -14,7 +14,7 @@ namespace Updater.Tests
         public void NewerVersionOnTheServerIsOffered()
         {
             GlobalManifest served = TestEnvironment.Publish(TestEnvironment.ComponentsDirectory, "Newer", "1.0.0.0", "1.2.0.0", TestEnvironment.RandomBytes(3 * 1024 * 1024 + 300000));
-            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("NoSuchApp", "")))
+            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("")))
             {
                 Assert.Equal("Обновление найдено.", window.WaitForCheck());
                 Assert.True(window.Read(() => window.Control("btUpdate").Enabled));
@@ -33,7 +33,7 @@ namespace Updater.Tests
         public void SameVersionIsNotOffered()
         {
             TestEnvironment.Publish(TestEnvironment.ComponentsDirectory, "Same", "1.2.0.0", "1.2.0.0", TestEnvironment.RandomBytes(1000));
-            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("NoSuchApp", "")))
+            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("")))
             {
                 Assert.Equal("Обновление не требуется.", window.WaitForCheck());
                 Assert.False(window.Read(() => window.Control("btUpdate").Enabled));
@@ -46,7 +46,7 @@ namespace Updater.Tests
             TestEnvironment.Publish(TestEnvironment.ComponentsDirectory, "Unreachable", "1.0.0.0", "1.2.0.0", TestEnvironment.RandomBytes(1000));
             string url = "http://127.0.0.1:" + TestEnvironment.FreePort() + "/Unreachable.xml";
             TestEnvironment.Manifest("Unreachable", "1.0.0.0", url).SaveToXML2(TestEnvironment.ComponentsDirectory + "//Unreachable.xml");
-            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("NoSuchApp", "")))
+            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("")))
             {
                 Assert.Equal("Ошибка обновления.", window.WaitForCheck());
             }
@@ -65,7 +65,7 @@ namespace Updater.Tests
             proxy.Port = TestEnvironment.Port;
             string proxyFile = Path.Combine(TestEnvironment.Temp, "proxy.xml");
             Assert.True(proxy.SaveProxy(proxyFile));
-            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("NoSuchApp", proxyFile)))
+            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml(proxyFile)))
             {
                 Assert.Equal("Обновление найдено.", window.WaitForCheck());
             }

@@ -10,7 +10,7 @@ namespace Updater.Tests
         public void CloseButtonEndsTheMessageLoop()
         {
             TestEnvironment.Publish(TestEnvironment.ComponentsDirectory, "Closing", "1.2.0.0", "1.2.0.0", TestEnvironment.RandomBytes(1000));
-            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("NoSuchApp", "")))
+            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("")))
             {
                 Assert.Equal("Обновление не требуется.", window.WaitForCheck());
                 window.Form.BeginInvoke(new MethodInvoker(((Button)window.Control("btClose")).PerformClick));
@@ -24,7 +24,7 @@ namespace Updater.Tests
         [Fact]
         public void SilentCheckWithNothingNewEndsByItself()
         {
-            ChildUpdater updater = new ChildUpdater("NoSuchApp");
+            ChildUpdater updater = new ChildUpdater();
             TestEnvironment.Publish(updater.Components, "Silent", "1.2.0.0", "1.2.0.0", TestEnvironment.RandomBytes(1000));
             Assert.True(updater.Run("-SilentCheck", 60), updater.Output);
             Assert.DoesNotContain("Exception", updater.Output);

@@ -16,7 +16,7 @@ namespace Updater.Tests
             TestEnvironment.Publish(TestEnvironment.ComponentsDirectory, "Download", "1.0.0.0", "1.1.0.0", zip);
             File.Delete(UpdateConsts.PathToDownloadingDirectory + "//Download.zip");
             File.Delete(UpdateConsts.PathToDownloadingDirectory + "//Download.xml");
-            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("NoSuchApp", "")))
+            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("")))
             {
                 Assert.Equal("Обновление найдено.", window.WaitForCheck());
                 window.Form.DownloadComponent(0);
@@ -36,7 +36,7 @@ namespace Updater.Tests
             {
                 partial.Write(zip, 0, 400000);
             }
-            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("NoSuchApp", "")))
+            using (RunningWindow window = new RunningWindow(TestEnvironment.UpdaterXml("")))
             {
                 Assert.Equal("Обновление найдено.", window.WaitForCheck());
                 window.Form.DownloadComponent(0);

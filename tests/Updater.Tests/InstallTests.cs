@@ -11,7 +11,7 @@ namespace Updater.Tests
         [Fact]
         public void JustInstallStartsTheDownloadedPackagesSetupWithTheInstallerArguments()
         {
-            ChildUpdater updater = new ChildUpdater("NoSuchApp");
+            ChildUpdater updater = new ChildUpdater();
             string trace = Path.Combine(updater.Folder, "setup-trace.txt");
             TestEnvironment.Manifest("Package", "1.0.0.0", TestEnvironment.Url("Package.xml")).SaveToXML2(updater.Components + "//Package.xml");
             TestEnvironment.Manifest("Package", "1.1.0.0", TestEnvironment.Url("Package.xml")).SaveToXML2(updater.Downloading + "//Package.xml");

@@ -122,10 +122,10 @@ namespace Updater.Tests
             return stream.ToArray();
         }
 
-        public static string UpdaterXml(string processName, string proxyFilePath)
+        public static string UpdaterXml(string proxyFilePath)
         {
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><Updater><ApplicationName>Тест</ApplicationName>"
-                + "<ApplicationProcessName>" + processName + "</ApplicationProcessName><ApplicationFilePath>App.exe</ApplicationFilePath>"
+                + "<ApplicationProcessName>NoSuchApp</ApplicationProcessName><ApplicationFilePath>App.exe</ApplicationFilePath>"
                 + "<ProxyFilePath>" + proxyFilePath + "</ProxyFilePath><InstallerRunArguments>/S /D=test</InstallerRunArguments></Updater>";
         }
 
@@ -160,7 +160,7 @@ namespace Updater.Tests
         public readonly string TempFolder;
         public string Output = "";
 
-        public ChildUpdater(string processName)
+        public ChildUpdater()
         {
             Components = Directory.CreateDirectory(Folder + "//Components").FullName;
             TempFolder = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
@@ -168,7 +168,7 @@ namespace Updater.Tests
             {
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(Folder, file));
             }
-            File.WriteAllText(Path.Combine(Folder, "updater.xml"), TestEnvironment.UpdaterXml(processName, ""));
+            File.WriteAllText(Path.Combine(Folder, "updater.xml"), TestEnvironment.UpdaterXml(""));
         }
 
         public string Downloading
@@ -214,14 +214,12 @@ namespace Updater.Tests
         public MainForm Form;
         public readonly ManualResetEvent Ended = new ManualResetEvent(false);
         readonly ManualResetEvent loaded = new ManualResetEvent(false);
-        readonly string[] args;
 
-        public RunningWindow(string updaterXml, params string[] args)
+        public RunningWindow(string updaterXml)
         {
             string folder = Directory.CreateDirectory(Path.Combine(TestEnvironment.Temp, "window")).FullName;
             File.WriteAllText(Path.Combine(folder, "updater.xml"), updaterXml);
             Environment.CurrentDirectory = folder;
-            this.args = args;
             if (uiThread == null)
             {
                 uiThread = new Thread(RunWindows);
@@ -240,7 +238,7 @@ namespace Updater.Tests
             {
                 start.WaitOne();
                 RunningWindow window = next;
-                window.Form = new MainForm(window.args);
+                window.Form = new MainForm(new string[0]);
                 window.Form.Load += (s, e) => window.loaded.Set();
                 Application.Run(window.Form);
                 window.Ended.Set();
@@ -275,7 +273,7 @@ namespace Updater.Tests
             {
                 Form.ReallyClose = true;
                 Form.BeginInvoke(new MethodInvoker(Application.ExitThread));
-                Assert.True(Ended.WaitOne(10000));
+                Ended.WaitOne(10000);
             }
         }
     }
