@@ -28,6 +28,34 @@ namespace Updater.Tests
             Assert.Equal(saved.ConnectionInfosToFile[0].URL, Assert.Single(loaded.ConnectionInfosToFile).URL);
         }
 
+        // SaveToXML2 writes an empty list as a block with no end tag.
+        [Fact]
+        public void EmptyConnectionBlocksReadBackAsEmptyLists()
+        {
+            string file = Path.Combine(TestEnvironment.Temp, "empty-blocks.xml");
+            LocalManifest local = new LocalManifest();
+            local.Name = "Локальный";
+            local.SaveToXML2(file);
+            LocalManifest localLoaded = new LocalManifest();
+            localLoaded.LoadFromXML2(file);
+            Assert.Empty(localLoaded.ConnectionInfosToGlobalManifest);
+
+            GlobalManifest noMirrors = TestEnvironment.Manifest("Пустой", "1.0.0.0", "http://mirror.local/Пустой.xml");
+            noMirrors.ConnectionInfosToGlobalManifest.Clear();
+            noMirrors.SaveToXML2(file);
+            GlobalManifest loaded = TestEnvironment.Manifest("Старый", "0.1.0.0", "http://old.local/Старый.xml");
+            loaded.LoadFromXML2(file);
+            Assert.Empty(loaded.ConnectionInfosToGlobalManifest);
+            Assert.Equal(noMirrors.ConnectionInfosToFile[0].URL, Assert.Single(loaded.ConnectionInfosToFile).URL);
+
+            GlobalManifest noFiles = TestEnvironment.Manifest("Пустой", "1.0.0.0", "http://mirror.local/Пустой.xml");
+            noFiles.ConnectionInfosToFile.Clear();
+            noFiles.SaveToXML2(file);
+            loaded.LoadFromXML2(file);
+            Assert.Equal("http://mirror.local/Пустой.xml", Assert.Single(loaded.ConnectionInfosToGlobalManifest).URL);
+            Assert.Empty(loaded.ConnectionInfosToFile);
+        }
+
         [Fact]
         public void LoadFromXmlReadsThePlainLayout()
         {

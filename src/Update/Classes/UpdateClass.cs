@@ -233,8 +233,9 @@ namespace Update.Classes
 
                                 case "ConnectionInfosToGlobalManifest":
                                     // Earlier entries are discarded, so the file replaces the list
-                                    // rather than adding to it.
+                                    // rather than adding to it. An empty block has no end tag.
                                     ConnectionInfosToGlobalManifest = new List<ConnectionInfo>();
+                                    if (reader.IsEmptyElement) break;
                                     while (reader.Read())
                                     {
                                         if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "ConnectionInfosToGlobalManifest") break;
@@ -425,6 +426,7 @@ namespace Update.Classes
 
                         case "ConnectionInfosToGlobalManifest":
                             ConnectionInfosToGlobalManifest = new List<ConnectionInfo>();
+                            if (reader.IsEmptyElement) break;
                             while (reader.Read())
                             {
                                 if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "ConnectionInfosToGlobalManifest") break;
@@ -453,6 +455,7 @@ namespace Update.Classes
                             // As in the block above, the list is rebuilt from the file, and
                             // entries keep their file order.
                             ConnectionInfosToFile = new List<ConnectionInfo>();
+                            if (reader.IsEmptyElement) break;
                             while (reader.Read())
                             {
                                 if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "ConnectionInfosToFile") break;
