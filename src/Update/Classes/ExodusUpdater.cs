@@ -106,31 +106,38 @@ namespace Update.Classes
 
 
             var responseStream = response.GetResponseStream();
-            FileStream fileWriteStream;
-            if(startPoint == 0)
+            FileStream fileWriteStream = null;
+            try
             {
-                fileWriteStream = new FileStream(pathToFile, FileMode.Create, FileAccess.Write, FileShare.None);
-            }
-            else
-            {
-                fileWriteStream = new FileStream(pathToFile, FileMode.Append, FileAccess.Write, FileShare.None);
-            }
-            int bytesSize = 0;
-            var downBuffer = new byte[2048];
-
-            while ((bytesSize = responseStream.Read(downBuffer, 0, downBuffer.Length)) > 0)
-            {
-                fileWriteStream.Write(downBuffer, 0, bytesSize);
-                if (progressDelegate != null)
-                    form.Invoke(progressDelegate, fileWriteStream.Length, fileSize + startPoint);
-                
-                while (goPause)
+                if(startPoint == 0)
                 {
+                    fileWriteStream = new FileStream(pathToFile, FileMode.Create, FileAccess.Write, FileShare.None);
+                }
+                else
+                {
+                    fileWriteStream = new FileStream(pathToFile, FileMode.Append, FileAccess.Write, FileShare.None);
+                }
+                int bytesSize = 0;
+                var downBuffer = new byte[2048];
+
+                while ((bytesSize = responseStream.Read(downBuffer, 0, downBuffer.Length)) > 0)
+                {
+                    fileWriteStream.Write(downBuffer, 0, bytesSize);
+                    if (progressDelegate != null)
+                        form.Invoke(progressDelegate, fileWriteStream.Length, fileSize + startPoint);
+                    
+                    while (goPause)
+                    {
+                    }
                 }
             }
-            responseStream.Close();
-            fileWriteStream.Close();
-            response.Close();
+            finally
+            {
+                responseStream.Close();
+                if (fileWriteStream != null)
+                    fileWriteStream.Close();
+                response.Close();
+            }
             if (downloadNextDelegate != null)
                 form.Invoke(downloadNextDelegate);
         }
@@ -184,6 +191,7 @@ namespace Update.Classes
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
             
