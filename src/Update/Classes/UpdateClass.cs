@@ -93,13 +93,12 @@ namespace Update.Classes
         public void SetDefault()
         {
             Version = new Version("1.0.0.0");
-            new List<String>();
+            URLsToGlobalManifest = new List<String>();
         }
         
         /// <summary>
         /// Writes the "2" layout that LoadFromXML2 reads. The file is overwritten, and an exception
-        /// raised while writing is swallowed, so the caller cannot tell whether the file is
-        /// complete.
+        /// raised while writing reaches the caller.
         /// </summary>
         public void SaveToXML2(String path)
         {
@@ -141,6 +140,7 @@ namespace Update.Classes
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -510,9 +510,10 @@ namespace Update.Classes
                 {
                     if (reader.Name == "Manifest")
                     {
-                        // Only the global manifest list is reset here. URLsToFile is not cleared,
-                        // so loading twice into the same object appends the file addresses again.
+                        // Both lists are reset here, so loading twice into the same object does not
+                        // append the addresses again.
                         URLsToGlobalManifest = new List<String>();
+                        URLsToFile = new List<String>();
                         while (reader.Read())
                         {
                             if (reader.NodeType == XmlNodeType.EndElement
@@ -545,8 +546,7 @@ namespace Update.Classes
 
         /// <summary>
         /// Writes the "2" layout, including both connection blocks, so that LoadFromXML2 in this
-        /// class can read it back. Write errors are swallowed here in the same way as in the base
-        /// class.
+        /// class can read it back. Write errors are swallowed here, unlike in the base class.
         /// </summary>
         public void SaveToXML2(String path)
         {
