@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Net;
 using SyteVan.ExodusControls;
 using Xunit;
 
@@ -40,6 +42,14 @@ namespace Updater.Tests
             string serialized = Path.Combine(TestEnvironment.Temp, "proxy-serialized.xml");
             Assert.True(Proxy()._SaveProxy(serialized));
             AssertSame(Proxy(), OurWebProxy._LoadProxy(serialized));
+        }
+
+        [Fact]
+        public void SetWebProxyToSetsTheCallersProxy()
+        {
+            IWebProxy webProxy = null;
+            Proxy().SetWebProxyTo(ref webProxy);
+            Assert.Equal(new Uri("http://proxy.local:3128/"), Assert.IsType<WebProxy>(webProxy).Address);
         }
 
         [Fact]

@@ -99,7 +99,7 @@ namespace SyteVan.ExodusControls
             return prx;
         }
 
-        public void SetWebProxyTo(IWebProxy webProxy)
+        public void SetWebProxyTo(ref IWebProxy webProxy)
         {
             if (UseProxy)
             {
