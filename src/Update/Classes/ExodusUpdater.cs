@@ -106,20 +106,20 @@ namespace Update.Classes
 
 
             var responseStream = response.GetResponseStream();
-            FileStream fileWriteStream = null;
+            FileStream fileWriteStream;
+            if(startPoint == 0)
+            {
+                fileWriteStream = new FileStream(pathToFile, FileMode.Create, FileAccess.Write, FileShare.None);
+            }
+            else
+            {
+                fileWriteStream = new FileStream(pathToFile, FileMode.Append, FileAccess.Write, FileShare.None);
+            }
+            int bytesSize = 0;
+            var downBuffer = new byte[2048];
+
             try
             {
-                if(startPoint == 0)
-                {
-                    fileWriteStream = new FileStream(pathToFile, FileMode.Create, FileAccess.Write, FileShare.None);
-                }
-                else
-                {
-                    fileWriteStream = new FileStream(pathToFile, FileMode.Append, FileAccess.Write, FileShare.None);
-                }
-                int bytesSize = 0;
-                var downBuffer = new byte[2048];
-
                 while ((bytesSize = responseStream.Read(downBuffer, 0, downBuffer.Length)) > 0)
                 {
                     fileWriteStream.Write(downBuffer, 0, bytesSize);
@@ -134,8 +134,7 @@ namespace Update.Classes
             finally
             {
                 responseStream.Close();
-                if (fileWriteStream != null)
-                    fileWriteStream.Close();
+                fileWriteStream.Close();
                 response.Close();
             }
             if (downloadNextDelegate != null)
