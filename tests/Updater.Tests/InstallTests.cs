@@ -43,7 +43,7 @@ namespace Updater.Tests
             {
                 Assert.True(TestEnvironment.WaitFor(() => Process.GetProcessesByName("StuckApp").Length > 0, 10));
                 Exception error = Assert.ThrowsAny<Exception>(() => new ExodusUpdater().InstallInstaller(folder, "StuckApp", null));
-                Assert.Equal(UpdateConsts.ErromMessageCantClose, error.Message);
+                Assert.Equal(UpdateConsts.ErrorMessageCantClose, error.Message);
                 Assert.True(Directory.Exists(folder + "//Stuck"));
                 Assert.False(File.Exists(trace));
             }

@@ -394,10 +394,10 @@ namespace Update.Classes
             if (infoDelegate != null)
                 form.Invoke(infoDelegate, "Автозакрытие обновляемой программы..." + Environment.NewLine + "При необходимости, пожалуйста, закройте обновляемую программу самостоятельно!");
                         
-            Process[] procesees = System.Diagnostics.Process.GetProcessesByName(applicationProcessName);
-            if (procesees.Length > 0)
+            Process[] processes = System.Diagnostics.Process.GetProcessesByName(applicationProcessName);
+            if (processes.Length > 0)
             {
-                foreach (Process process in procesees)
+                foreach (Process process in processes)
                 {
                     int counter = 20;
                     while (!process.HasExited && counter > 0)
@@ -407,7 +407,7 @@ namespace Update.Classes
                             counter--;
                     }
                     if (counter == 0)
-                        throw new Exception(UpdateConsts.ErromMessageCantClose);
+                        throw new Exception(UpdateConsts.ErrorMessageCantClose);
                 }
             }
             if (infoDelegate != null)
@@ -488,12 +488,12 @@ namespace Update.Classes
             }
 
             string[] directories = System.IO.Directory.GetDirectories(directoryPath);
-            foreach (string üath in directories)
+            foreach (string pureDirectoryPath in directories)
             {
                 try
                 {
-                    RemoveAllFiles(üath);
-                    Directory.Delete(üath);
+                    RemoveAllFiles(pureDirectoryPath);
+                    Directory.Delete(pureDirectoryPath);
                 }
                 catch (Exception)
                 {

@@ -18,14 +18,14 @@ namespace Update.Classes
         public static int CheckingRequestTimeout = 45000;
         public static int DownloadRequestTimeout = 90000;
 
-        public static readonly string ErromMessageCantClose = "Не могу закрыть!";
+        public static readonly string ErrorMessageCantClose = "Не могу закрыть!";
         public static readonly string URL = @"\\updates.example\EXODUS\ExodusUpdateTest\";
         /// <summary>
         /// Application.StartupPath has no trailing separator, so every name joined to it here
         /// starts with "//".
         /// </summary>
-        public static readonly string PathToMainUpdateFilesDeirectory = Application.StartupPath;
-        public static readonly string PathToComponentsDirectory = PathToMainUpdateFilesDeirectory + "//Components";
+        public static readonly string PathToMainUpdateFilesDirectory = Application.StartupPath;
+        public static readonly string PathToComponentsDirectory = PathToMainUpdateFilesDirectory + "//Components";
 
 
         public static readonly string PathToDownloadsDirectory = Path.GetTempPath() + "//VelvaLorDownloads";
@@ -59,14 +59,14 @@ namespace Update.Classes
 
     /// <summary>
     /// One server address with its login. Only URL, Login and Password are written to and read from
-    /// the manifest XML; IntstallPath is not part of that format.
+    /// the manifest XML; InstallPath is not part of that format.
     /// </summary>
     public class ConnectionInfo
     {
         public string URL;
         public string Login;
         public string Password;
-        public string IntstallPath;
+        public string InstallPath;
     }
 
     /// <summary>
