@@ -125,14 +125,14 @@ namespace Updater
         }
 
         #region ProgressBar Animation
-        private void StartPrgbAnmimation()
+        private void StartPrgbAnimation()
         {
             prgb.Style = ProgressBarStyle.Marquee;
             prgb.Value = 0;
             tPrgbAnimation.Enabled = true;
         }
 
-        private void StopPrgbAnmimation()
+        private void StopPrgbAnimation()
         {
             prgb.Style = ProgressBarStyle.Blocks;
             prgb.Value = 0;
@@ -154,7 +154,7 @@ namespace Updater
 
         private void btTest1_Click(object sender, EventArgs e)
         {
-            StartPrgbAnmimation();
+            StartPrgbAnimation();
         }
 
         public void UpdateProgress(long BytesRead, long TotalBytes)
@@ -411,16 +411,16 @@ namespace Updater
         {
             bool partial = false;
             int pos = 0;
-            GlobalManifest partialGlobalManifetst = new GlobalManifest();
+            GlobalManifest partialGlobalManifest = new GlobalManifest();
             string partialFilePath = UpdateConsts.PathToDownloadingDirectory + "//" + globalManifest.Name + ".zip";
             bool fileExist = System.IO.File.Exists(partialFilePath);
 
 
 
             System.IO.FileInfo fileInfo;
-            if ((partialGlobalManifetst.LoadFromXML2(UpdateConsts.PathToDownloadingDirectory + "//" + globalManifest.Name + ".xml")) &&
-                (partialGlobalManifetst.Name == globalManifest.Name) &&
-                (partialGlobalManifetst.Version == globalManifest.Version))
+            if ((partialGlobalManifest.LoadFromXML2(UpdateConsts.PathToDownloadingDirectory + "//" + globalManifest.Name + ".xml")) &&
+                (partialGlobalManifest.Name == globalManifest.Name) &&
+                (partialGlobalManifest.Version == globalManifest.Version))
             {
                 if (fileExist)
                 {
@@ -486,7 +486,7 @@ namespace Updater
                 SetCheckingMode();
 
 
-                StartPrgbAnmimation();
+                StartPrgbAnimation();
 
                 backgroundWorker = new BackgroundWorker();
                 backgroundWorker.WorkerSupportsCancellation = true;
@@ -544,15 +544,15 @@ namespace Updater
             backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundWorker_InstallComponentsCompleted);
 
             backgroundWorker.RunWorkerAsync();
-            StartPrgbAnmimation();
+            StartPrgbAnimation();
         }
 
         private void backgroundWorker_InstallComponentsCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Error != null)
             {
-                StopPrgbAnmimation();
-                if (e.Error.Message == UpdateConsts.ErromMessageCantClose)
+                StopPrgbAnimation();
+                if (e.Error.Message == UpdateConsts.ErrorMessageCantClose)
                 {
                     SetFormToInstallingErrorCantClose();
                 }
@@ -600,7 +600,7 @@ namespace Updater
 
             SetFormToInstalling();
 
-            StartPrgbAnmimation();
+            StartPrgbAnimation();
 
 
 
@@ -627,11 +627,11 @@ namespace Updater
             catch (Exception)
             {
                 SetFormToInstallingError();
-                StopPrgbAnmimation();
+                StopPrgbAnimation();
                 return;
             }
             SetFormToInstallingComplete();
-            StopPrgbAnmimation();
+            StopPrgbAnimation();
 
             if (exodusUpdater.ApplicationProcessName != "")
             {
@@ -759,7 +759,7 @@ namespace Updater
                     SetFormToNoUpdates();
                 }
             }
-            StopPrgbAnmimation();
+            StopPrgbAnimation();
         }
 
         private void backgroundWorker_DownloadsCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -928,7 +928,7 @@ namespace Updater
 
         private void btTest2_Click(object sender, EventArgs e)
         {
-            StopPrgbAnmimation();
+            StopPrgbAnimation();
         }
 
         private void SetNoneMode()
