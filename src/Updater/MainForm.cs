@@ -51,7 +51,7 @@ namespace Updater
             exodusUpdater.SetUserIsAdmin();
 
 
-            updateMode = global::Updater.MainForm.UpdateMode.Installer;
+            updateMode = UpdateMode.Installer;
             UpdaterOn = true;
 
             if (!UpdaterOn)
@@ -86,15 +86,13 @@ namespace Updater
 
         private void SetMode(string[] args)
         {
-            updateMode = global::Updater.MainForm.UpdateMode.Files;
+            updateMode = UpdateMode.Files;
 
-            string a;
             foreach (string arg in args)
             {
                 if (arg.Length > 1 && arg[0] == '-')
                 {
-                    a = arg.Substring(1, arg.Length - 1).ToUpper();
-                    switch (a)
+                    switch (arg.Substring(1, arg.Length - 1).ToUpper())
                     {
                         case "SILENTCHECK":
                             SilentCheck = true;
@@ -112,10 +110,10 @@ namespace Updater
                             UpdaterOn = true;
                             break;
                         case "INSTALLER":
-                            updateMode = global::Updater.MainForm.UpdateMode.Installer;
+                            updateMode = UpdateMode.Installer;
                             break;
                         case "FILES":
-                            updateMode = global::Updater.MainForm.UpdateMode.Files;
+                            updateMode = UpdateMode.Files;
                             break;
                         default:
                             break;
@@ -172,9 +170,8 @@ namespace Updater
         }
 
         //Info Form
-        private void InfoThreadWork(object textInfo)
+        private void InfoThreadWork(string text)
         {
-            string text = (string)textInfo;
             Updater.Forms.InfoForm.ShowForm(text);
         }
 
@@ -391,11 +388,9 @@ namespace Updater
         List<GlobalManifest> GetManifestsFromGridComponents()
         {
             List<GlobalManifest> globalManifests = new List<GlobalManifest>();
-            GlobalManifest globalManifest;
             foreach (DataGridViewRow row in dgvComponents.Rows)
             {
-                globalManifest = (GlobalManifest)row.Tag;
-                globalManifests.Add(globalManifest);
+                globalManifests.Add((GlobalManifest)row.Tag);
             }
 
             return globalManifests;
@@ -723,12 +718,10 @@ namespace Updater
                 throw new Exception("Ошибка проверки обновления");
 
 
-            List<GlobalManifest> globalManifests = exodusUpdater.GetNewVersionGlobalManifests();
-            GlobalManifests = globalManifests;
+            GlobalManifests = exodusUpdater.GetNewVersionGlobalManifests();
 
 
-            MethodInvoker invoker = new MethodInvoker(() => { FillGrid(GlobalManifests); });
-            invoker.Invoke();
+            FillGrid(GlobalManifests);
 
 
         }
