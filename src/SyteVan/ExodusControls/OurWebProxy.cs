@@ -188,7 +188,7 @@ namespace SyteVan.ExodusControls
                 // The file is written as UTF-16; XmlTextReader picks this up from the byte order
                 // mark and the declaration.
                 xmlTextWriter = new XmlTextWriter(filePath, Encoding.Unicode);
-                xmlTextWriter.Formatting = Formatting.Indented;;
+                xmlTextWriter.Formatting = Formatting.Indented;
                 xmlTextWriter.WriteStartDocument();
                 
                 // LoadProxy stops at the end of this element, so all settings must be written
